@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts PostgreSQL and makes sure the role, both databases and their schema are there
+# Starts PostgreSQL and makes sure the role, the databases and their schema are there
 # (names as in src/Web.config). Run as root.
 set -e
 cd "$(dirname "$0")"
@@ -11,9 +11,10 @@ fi
 psql_admin() { su postgres -c "psql -v ON_ERROR_STOP=1 -qAt $*"; }
 psql_admin "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'feedback'\"" | grep -q 1 ||
     psql_admin "-c \"CREATE ROLE feedback LOGIN PASSWORD 'feedback'\""
-for database in feedback pulse; do
-    psql_admin "-c \"SELECT 1 FROM pg_database WHERE datname = '$database'\"" | grep -q 1 ||
-        psql_admin "-c \"CREATE DATABASE $database OWNER feedback\""
+# The site's databases and the tests' own (tests/app.config), each with its schema.
+for database in feedback:Feedback pulse:Pulse feedback_test:Feedback pulse_test:Pulse; do
+    name=${database%%:*}
+    psql_admin "-c \"SELECT 1 FROM pg_database WHERE datname = '$name'\"" | grep -q 1 ||
+        psql_admin "-c \"CREATE DATABASE $name OWNER feedback\""
+    PGPASSWORD=feedback psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U feedback -d "$name" -f "src/App_Data/${database#*:}.sql"
 done
-PGPASSWORD=feedback psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U feedback -d feedback -f src/App_Data/Feedback.sql
-PGPASSWORD=feedback psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U feedback -d pulse -f src/App_Data/Pulse.sql

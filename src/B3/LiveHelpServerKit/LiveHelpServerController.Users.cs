@@ -35,7 +35,7 @@ namespace B3.LiveHelpServerKit
             {
                 return false;
             }
-            return Execute("UPDATE users SET active = true WHERE secretguid = @p0 AND NOT active", secret) > 0;
+            return Execute("UPDATE users SET active = true WHERE secretguid = @p0", secret) > 0;
         }
 
         public string CheckUserStatus(Guid userGuid)
