@@ -7,6 +7,8 @@ using System.Xml;
 using B3.LiveHelpKeyKit;
 using Service.FeedbackExplorer;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Feedback.Tests
 {
     /// <summary>

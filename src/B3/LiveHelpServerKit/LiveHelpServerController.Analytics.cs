@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 
@@ -17,8 +18,22 @@ namespace B3.LiveHelpServerKit
         /// </summary>
         public static void GetOSAndBrowserInfo(HttpBrowserCapabilities browserCapabilities, string userAgent, out string device, out string browser, out string operatingSystem)
         {
-            browser = browserCapabilities == null ? "Unknown" : (browserCapabilities.Browser + " " + browserCapabilities.Version).Trim();
             string agent = userAgent ?? String.Empty;
+            browser = "Unknown";
+            if (browserCapabilities != null && browserCapabilities.Browser != "*" && browserCapabilities.Browser != "Unknown")
+            {
+                browser = (browserCapabilities.Browser + " " + browserCapabilities.Version).Trim();
+            }
+            // Mono's capabilities know no current browser: then its name and major version come from the agent.
+            string[,] browsers = { { "Edg/", "Edge" }, { "OPR/", "Opera" }, { "Firefox/", "Firefox" }, { "Chrome/", "Chrome" }, { "Version/", "Safari" } };
+            for (int i = 0; i < browsers.GetLength(0) && browser == "Unknown"; i++)
+            {
+                Match match = Regex.Match(agent, Regex.Escape(browsers[i, 0]) + @"(\d+)");
+                if (match.Success)
+                {
+                    browser = browsers[i, 1] + " " + match.Groups[1].Value;
+                }
+            }
             string[,] systems =
             {
                 { "Windows NT 10.0", "Windows 10" }, { "Windows NT 6.3", "Windows 8.1" }, { "Windows NT 6.2", "Windows 8" },
