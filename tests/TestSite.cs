@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Web;
 using System.Web.Hosting;
 using System.Xml;
@@ -24,7 +25,7 @@ namespace Feedback.Tests
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory + "/");
-            HttpContext.Current = new HttpContext(new Request(userAgent));
+            HttpContext.Current = new HttpContext(new Request(userAgent)) { User = new GenericPrincipal(new GenericIdentity(""), new string[0]) };
             return new FeedbackExplorer();
         }
 

@@ -43,7 +43,7 @@ namespace B3.LiveHelpServerKit
         public XmlDocument DeleteCommunities(List<string> communities)
         {
             communities.ForEach(CheckHelpSystem);
-            Execute("DELETE FROM helpsystems WHERE livehelpkey = ANY(@p0)", communities.ToArray());
+            Execute("DELETE FROM helpsystems WHERE livehelpkey = ANY(@p0)", (object)communities.ToArray());
             return GetCommunities();
         }
 
@@ -202,14 +202,14 @@ namespace B3.LiveHelpServerKit
         public string GetPulseSearchResults(Guid userID, string pid, string searchQuery, int pageSize, int pageIndex)
         {
             List<object[]> rows = Query(
-                "SELECT id, topicpath, username, subject, body, created, count(*) OVER () FROM comments " +
+                "SELECT id, topicpath, username, subject, body, created FROM comments " +
                 "WHERE livehelpkey = @p0 AND (status = @p1 OR userguid = @p2) AND (strpos(lower(subject), lower(@p3)) > 0 OR strpos(lower(body), lower(@p3)) > 0) " +
-                "ORDER BY created DESC, id DESC LIMIT @p4 OFFSET @p5",
-                DecodeId(pid, false).LiveHelpKey, (short)CommentStatus.Approved, userID.ToString(), searchQuery ?? String.Empty, pageSize, pageSize * pageIndex);
+                "ORDER BY created DESC, id DESC",
+                DecodeId(pid, false).LiveHelpKey, (short)CommentStatus.Approved, userID.ToString(), searchQuery ?? String.Empty);
             return new JavaScriptSerializer().Serialize(new
             {
-                Total = rows.Count == 0 ? 0 : Convert.ToInt32(rows[0][6]),
-                Results = rows.Select(row => new { CommentID = row[0], TopicPath = row[1], Username = row[2], Subject = row[3], Comment = row[4], DateTime = row[5] })
+                Total = rows.Count,
+                Results = rows.Skip(pageSize * pageIndex).Take(pageSize).Select(row => new { CommentID = row[0], TopicPath = row[1], Username = row[2], Subject = row[3], Comment = row[4], DateTime = row[5] })
             });
         }
 
