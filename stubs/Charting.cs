@@ -9,11 +9,11 @@ using System.IO;
 
 namespace System.Web.UI.DataVisualization.Charting
 {
-    public enum SeriesChartType { Pie, Bar, Column, Doughnut, Line }
+    public enum SeriesChartType { Pie, Bar, Column }
 
-    public enum GradientStyle { None, TopBottom }
+    public enum GradientStyle { TopBottom }
 
-    public enum TextStyle { Default, Shadow }
+    public enum TextStyle { Shadow }
 
     public enum ChartImageFormat { Png }
 
@@ -167,7 +167,7 @@ namespace System.Web.UI.DataVisualization.Charting
                 double value = Math.Abs(series.Points[i].YValue);
                 using (Brush brush = new SolidBrush(sPalette[i % sPalette.Length]))
                 {
-                    if (series.ChartType == SeriesChartType.Pie || series.ChartType == SeriesChartType.Doughnut)
+                    if (series.ChartType == SeriesChartType.Pie)
                     {
                         float sweep = total > 0 ? (float)(360 * value / total) : 0;
                         float size = Math.Min(area.Width, area.Height);
