@@ -1,5 +1,3 @@
-using System;
-
 namespace B3.CoreKit
 {
     public static class Value

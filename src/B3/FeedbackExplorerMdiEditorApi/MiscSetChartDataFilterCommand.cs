@@ -1,5 +1,3 @@
-using System;
-
 namespace B3.FeedbackExplorerMdiEditorApi
 {
     public class MiscSetChartDataFilterCommand

@@ -41,7 +41,7 @@ namespace B3.LiveHelpKeyKit
                 return separator < 0 ? new LiveHelpOutputEncryptedId(text, null)
                     : new LiveHelpOutputEncryptedId(text.Substring(0, separator), text.Substring(separator + 1));
             }
-            catch (Exception ex) when (ex is FormatException || ex is NullReferenceException)
+            catch (FormatException)
             {
                 return null;
             }

@@ -1,4 +1,3 @@
-using System;
 using System.Web;
 
 using B3.LiveHelpServerKit;
