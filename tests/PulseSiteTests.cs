@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Text;
+using System.Web;
 using System.Web.Mvc;
+using System.Web.Routing;
 using System.Web.UI.DataVisualization.Charting;
 using B3.FeedbackExplorerMdiEditorApi;
 using B3.LiveHelpServerKit;
@@ -34,6 +37,17 @@ namespace Feedback.Tests
         private static string[] Lines(ActionResult result)
         {
             return Encoding.UTF8.GetString(((FileContentResult)result).FileContents).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Runs the action as the site does for an administrator's post that lacks the form's anti-forgery token.
+        /// </summary>
+        private static HttpException PostWithoutFormToken(Controller controller, string action)
+        {
+            TestSite.Service(verb: "POST");
+            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(Guid.NewGuid().ToString()), new[] { "Administrators" });
+            controller.ControllerContext = new ControllerContext(new HttpContextWrapper(HttpContext.Current), new RouteData(), controller);
+            return Assert.ThrowsAny<HttpException>(() => controller.ActionInvoker.InvokeAction(controller.ControllerContext, action));
         }
 
         [Fact]
@@ -75,6 +89,7 @@ namespace Feedback.Tests
             var export = (FileContentResult)synonyms.Text(key);
             Assert.Equal("TorbeTraSynonyms.mcsyns", export.FileDownloadName);
             Assert.Contains("<Word>auto</Word>", Encoding.UTF8.GetString(export.FileContents));
+            Assert.Equal("HttpAntiForgeryException", PostWithoutFormToken(synonyms, "Update").GetType().Name);
         }
 
         [Fact]
@@ -84,6 +99,7 @@ namespace Feedback.Tests
             var home = new HomeController();
             home.UpdateCommunities(new List<FeedbackHelpSystem> { new FeedbackHelpSystem { LiveHelpKey = key, HelpSystemName = "Renamed " + key } });
             Assert.Contains("{ Id = " + key + ", Name = Renamed " + key + " }", ((IEnumerable<object>)((JsonResult)home.Communities()).Data).Select(entry => entry.ToString()));
+            Assert.Equal("HttpAntiForgeryException", PostWithoutFormToken(home, "UpdateCommunities").GetType().Name);
         }
 
         [Fact]

@@ -19,13 +19,13 @@ namespace Feedback.Tests
     {
         public const string MailFolder = "/tmp/feedback-test-mail";
 
-        public static FeedbackExplorer Service(string userAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) Firefox/120.0")
+        public static FeedbackExplorer Service(string userAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) Firefox/120.0", string referer = "http://127.0.0.1:8080/Help/Default.htm", string verb = "GET")
         {
             Directory.CreateDirectory(MailFolder);
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory + "/");
-            HttpContext.Current = new HttpContext(new Request(userAgent)) { User = new GenericPrincipal(new GenericIdentity(""), new string[0]) };
+            HttpContext.Current = new HttpContext(new Request(userAgent, referer, verb)) { User = new GenericPrincipal(new GenericIdentity(""), new string[0]) };
             return new FeedbackExplorer();
         }
 
@@ -49,16 +49,25 @@ namespace Feedback.Tests
         private class Request : SimpleWorkerRequest
         {
             private readonly string mUserAgent;
+            private readonly string mReferer;
+            private readonly string mVerb;
 
-            public Request(string userAgent)
+            public Request(string userAgent, string referer, string verb)
                 : base("/", AppDomain.CurrentDomain.BaseDirectory, "Service.FeedbackExplorer/FeedbackExplorer.asmx", "", TextWriter.Null)
             {
                 mUserAgent = userAgent;
+                mReferer = referer;
+                mVerb = verb;
             }
 
             public override string GetKnownRequestHeader(int index)
             {
-                return index == HeaderUserAgent ? mUserAgent : index == HeaderReferer ? "http://127.0.0.1:8080/Help/Default.htm" : base.GetKnownRequestHeader(index);
+                return index == HeaderUserAgent ? mUserAgent : index == HeaderReferer ? mReferer : base.GetKnownRequestHeader(index);
+            }
+
+            public override string GetHttpVerbName()
+            {
+                return mVerb;
             }
 
             public override string MapPath(string virtualPath)

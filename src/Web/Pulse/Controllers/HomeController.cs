@@ -32,6 +32,7 @@ namespace Web.Pulse.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public void UpdateCommunities(List<FeedbackHelpSystem> helpSystems)
         {
             LiveHelpServerController.Current.UpdateHelpSystems(helpSystems);

@@ -43,6 +43,7 @@ namespace Web.Pulse.Controllers
 
         [ValidateInput(false)]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public void Update(string liveHelpKey, string data)
         {
             var xDocuement = new XmlDocument();
