@@ -24,10 +24,11 @@ namespace Feedback.Tests
             service.LogTopic2(TestSite.Tid(key, "a.htm"), null, 1);
             service.LogTopic(TestSite.Tid(key, "a.htm"), 1);
             service.LogTopic(TestSite.Tid(key, "b.htm"), 1);
+            TestSite.Service(referer: null).LogTopic(TestSite.Tid(key, "b.htm"), 1);
 
             XmlDocument topics = service.GetTopics(key);
             Assert.Equal("3", Attribute(topics, "/Topics/Topic[@TopicPath='a.htm']", "ViewCount"));
-            Assert.Equal("75.00", Attribute(topics, "/Topics/Topic[@TopicPath='a.htm']", "ViewPercentage"));
+            Assert.Equal("60.00", Attribute(topics, "/Topics/Topic[@TopicPath='a.htm']", "ViewPercentage"));
             Assert.Equal("1", Attribute(service.GetCshCalls(key), "/CshCalls/CshCall[@CshID='CSH_A']", "CshCallCount"));
             Assert.Empty(service.GetTopics2(key, DateTime.Now.AddHours(1), null).DocumentElement.ChildNodes.Cast<XmlNode>());
             Assert.Equal(2, service.GetTopics2(key, null, DateTime.Now.AddHours(1)).DocumentElement.ChildNodes.Count);

@@ -70,7 +70,7 @@ namespace Service.FeedbackExplorer
 
             string browserLang = "en";
 
-            if (Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
+            if (String.IsNullOrEmpty(user.GetItem("UILanguageOrder")) && Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
             {
                 browserLang = Context.Request.UserLanguages[ 0 ];
                 user.Items[ "UILanguageOrder" ] = browserLang;
@@ -101,7 +101,7 @@ namespace Service.FeedbackExplorer
 
             string browserLang = "en";
 
-            if (Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
+            if (String.IsNullOrEmpty(user.GetItem("UILanguageOrder")) && Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
             {
                 browserLang = Context.Request.UserLanguages[ 0 ];
                 user.Items[ "UILanguageOrder" ] = browserLang;
@@ -181,7 +181,7 @@ namespace Service.FeedbackExplorer
                 string device;
                 LiveHelpServerController.GetOSAndBrowserInfo(Context.Request.Browser, Context.Request.UserAgent, out device, out browser, out operatingSystem);
 
-                controller.LogTopic(tid, ipAddress, Context.Request.UrlReferrer.ToString(), cshID, eventType, operatingSystem, browser, device, Context.Request.UserAgent);
+                controller.LogTopic(tid, ipAddress, Context.Request.UrlReferrer == null ? null : Context.Request.UrlReferrer.ToString(), cshID, eventType, operatingSystem, browser, device, Context.Request.UserAgent);
 
             }
             catch (Exception ex)

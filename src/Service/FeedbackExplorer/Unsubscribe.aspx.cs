@@ -27,6 +27,7 @@ namespace Service.FeedbackExplorer
         protected void Page_Load(object sender, EventArgs e)
         {
             string guid;
+            Guid userGuid;
 
             if (Request.Form[mSave.ID] != null)
                 return;
@@ -34,7 +35,7 @@ namespace Service.FeedbackExplorer
             // Get the user's GUID
             guid = Request.QueryString["Guid"];
 
-            if (String.IsNullOrEmpty(guid))
+            if (String.IsNullOrEmpty(guid) || !Guid.TryParse(guid, out userGuid))
             {
                 mNotificationsPanel.Enabled = false;
                 return;
@@ -43,7 +44,7 @@ namespace Service.FeedbackExplorer
             // Get the user's notification settings
             FeedbackServerWebSiteConfiguration configuration = new FeedbackServerWebSiteConfiguration(null, "/");
             LiveHelpServerController controller = new LiveHelpServerController(configuration.SQLServer, configuration.DatabaseName, configuration.SQLUsername, configuration.SQLPassword, null);
-            UserProfile userProfile = controller.GetUserProfile(new Guid(guid));
+            UserProfile userProfile = controller.GetUserProfile(userGuid);
 
             if (userProfile != null)
             {
