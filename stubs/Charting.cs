@@ -108,7 +108,7 @@ namespace System.Web.UI.DataVisualization.Charting
         public DataPointCollection Points { get; private set; }
     }
 
-    public class Chart
+    public class Chart : IDisposable
     {
         private static readonly Color[] sPalette = { Color.SteelBlue, Color.DarkOrange, Color.SeaGreen, Color.Firebrick, Color.MediumPurple, Color.Goldenrod };
 
@@ -127,6 +127,13 @@ namespace System.Web.UI.DataVisualization.Charting
         public List<ChartArea> ChartAreas { get; private set; }
         public TitleCollection Titles { get; private set; }
         public List<Series> Series { get; private set; }
+
+        /// <summary>
+        /// The renderer holds no drawing resources between calls: SaveImage releases its own.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         public void SaveImage(Stream stream, ChartImageFormat format)
         {

@@ -35,8 +35,8 @@ namespace Web.Pulse {
 
         protected void Application_BeginRequest() {
             string virtualPath = Request.FilePath.Replace("FeedbackJsonService.asmx", "Service.ashx");
-            if (virtualPath.StartsWith(Path.Combine(Request.ApplicationPath, "/Service.LiveHelp"))) {
-                virtualPath = virtualPath.Replace(Path.Combine(Request.ApplicationPath, "/Service.LiveHelp"), Path.Combine(Request.ApplicationPath, "/Service.FeedbackExplorer"));
+            if (virtualPath.StartsWith(VirtualPathUtility.ToAbsolute("~/Service.LiveHelp"))) {
+                virtualPath = virtualPath.Replace(VirtualPathUtility.ToAbsolute("~/Service.LiveHelp"), VirtualPathUtility.ToAbsolute("~/Service.FeedbackExplorer"));
             }
             Context.RewritePath(virtualPath, Request.PathInfo, Request.QueryString.ToString());
             new B3.WebServiceKit.WebApplication().StartupShared(Context, null);

@@ -146,6 +146,10 @@ namespace Web.Pulse.Controllers
 
             using (var ms = new MemoryStream()) {
                 chart.SaveImage(ms, ChartImageFormat.Png);
+                chartArea.AxisX.TitleFont.Dispose();
+                chartArea.AxisY.TitleFont.Dispose();
+                chart.Titles[0].Font.Dispose();
+                chart.Dispose();
                 return File(ms.ToArray(), "image/png");
             }
         }
@@ -154,6 +158,8 @@ namespace Web.Pulse.Controllers
         {
             DataTable dataTable = new DataTable();
             XmlDocument xmlDocument = GetData(name, liveHelpKey, fromDateTime, toDateTime);
+            if (xmlDocument == null)
+                return dataTable.Rows;
             XmlNode rootNode = xmlDocument.ChildNodes[0];
             if (rootNode.ChildNodes.Count > 0)
             {
@@ -276,7 +282,7 @@ namespace Web.Pulse.Controllers
             {
                 return "Context-Sensitive Help Calls";
             }
-            else if (name.EqualsIgnoreCase("SearchResultsNoResults"))
+            else if (name.EqualsIgnoreCase("SearchPhrasesNoResults"))
             {
                 return "Search Phrases with No Results";
             }
