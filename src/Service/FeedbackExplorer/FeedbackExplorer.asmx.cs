@@ -86,8 +86,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -117,8 +116,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -136,8 +134,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -155,8 +152,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
         #endregion
@@ -186,8 +182,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -201,8 +196,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -216,8 +210,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -231,8 +224,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -246,8 +238,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -261,8 +252,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -279,8 +269,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -301,8 +290,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -316,8 +304,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -335,8 +322,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -350,8 +336,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -365,8 +350,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -380,8 +364,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -395,8 +378,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -410,8 +392,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -425,8 +406,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -440,8 +420,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -455,8 +434,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -470,8 +448,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -485,8 +462,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -500,8 +476,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -515,8 +490,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -530,8 +504,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -545,8 +518,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -560,8 +532,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -575,8 +546,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -590,8 +560,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -605,8 +574,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -620,8 +588,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -635,8 +602,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -650,8 +616,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -665,8 +630,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -680,8 +644,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -695,8 +658,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -710,8 +672,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -725,8 +686,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -740,8 +700,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -755,8 +714,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -770,8 +728,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -785,8 +742,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -800,8 +756,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -815,8 +770,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -830,8 +784,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -845,8 +798,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -864,8 +816,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -879,8 +830,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -894,8 +844,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -909,8 +858,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -924,8 +872,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -939,8 +886,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -954,8 +900,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -973,8 +918,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -988,8 +932,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1003,8 +946,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1018,8 +960,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1033,8 +974,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1048,8 +988,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1063,8 +1002,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1078,8 +1016,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1097,8 +1034,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1116,8 +1052,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1131,8 +1066,7 @@ namespace Service.FeedbackExplorer
             }
             catch (Exception ex)
             {
-                SoapException soapEx = CreateSoapException(ex);
-                throw soapEx;
+                throw CreateSoapException(ex);
             }
         }
 
@@ -1153,8 +1087,7 @@ namespace Service.FeedbackExplorer
 
             AddXmlForException(root, ex);
 
-            SoapException soapEx = new SoapException(ex.Message, SoapException.ServerFaultCode, null, root);
-            return soapEx;
+            return new SoapException(ex.Message, SoapException.ServerFaultCode, null, root);
         }
 
         private void AddXmlForException(XmlNode root, Exception ex)
