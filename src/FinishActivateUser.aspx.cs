@@ -13,16 +13,13 @@ public class _FinishActivateUser : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
 		string guid = Request.QueryString["SecretGuid"];
-		string languageOrder = Request.QueryString["UILanguageOrder"];
 
 		FeedbackServerWebSiteConfiguration configuration = new FeedbackServerWebSiteConfiguration(null, "/");
 		LiveHelpServerController controller = new LiveHelpServerController(configuration.SQLServer, configuration.DatabaseName, configuration.SQLUsername, configuration.SQLPassword, null);
 
         bool succeded = controller.FinishActivateUser(guid);
 
-        string redirectPage = this.GetRedirectPage(succeded);
-        
-        Response.Redirect(redirectPage);
+        Response.Redirect(this.GetRedirectPage(succeded));
     }
 
     private string GetRedirectPage(bool succeeded) {

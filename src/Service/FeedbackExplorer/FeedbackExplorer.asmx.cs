@@ -68,21 +68,16 @@ namespace Service.FeedbackExplorer
             UserProfile user = new UserProfile (null);
             user.Load(doc);
 
-            string browserLang = "en";
-
             if (String.IsNullOrEmpty(user.GetItem("UILanguageOrder")) && Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
             {
-                browserLang = Context.Request.UserLanguages[ 0 ];
-                user.Items[ "UILanguageOrder" ] = browserLang;
+                user.Items[ "UILanguageOrder" ] = Context.Request.UserLanguages[ 0 ];
             }
 
             try
             {
                 LiveHelpServerController controller = CreateController();
 
-                Guid newUserGuid = controller.StartActivateUser(user);
-
-                return newUserGuid.ToString();
+                return controller.StartActivateUser(user).ToString();
             }
             catch (Exception ex)
             {
@@ -98,21 +93,16 @@ namespace Service.FeedbackExplorer
             UserProfile user = new UserProfile (null);
             user.Load(doc);
 
-            string browserLang = "en";
-
             if (String.IsNullOrEmpty(user.GetItem("UILanguageOrder")) && Context != null && Context.Request != null && Context.Request.UserLanguages != null && Context.Request.UserLanguages.Length > 0)
             {
-                browserLang = Context.Request.UserLanguages[ 0 ];
-                user.Items[ "UILanguageOrder" ] = browserLang;
+                user.Items[ "UILanguageOrder" ] = Context.Request.UserLanguages[ 0 ];
             }
 
             try
             {
                 LiveHelpServerController controller = CreateController();
 
-                var status = controller.UpdateUserProfile(guid, user);
-
-                return status.ToString();
+                return controller.UpdateUserProfile(guid, user).ToString();
             }
             catch (Exception ex)
             {
@@ -146,9 +136,7 @@ namespace Service.FeedbackExplorer
                 LiveHelpServerController controller = CreateController();
                 Guid toBeUserGuid = new Guid(guid);
 
-                string res = controller.CheckUserStatus(toBeUserGuid);
-
-                return res;
+                return controller.CheckUserStatus(toBeUserGuid);
             }
             catch (Exception ex)
             {
